@@ -10,6 +10,8 @@ namespace UnityEngine
         internal Transform() { }
 
         public Transform parent { get; private set; }
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;

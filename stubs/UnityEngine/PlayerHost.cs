@@ -112,7 +112,8 @@ namespace UnityEngine
             foreach (var c in Drawn)
             {
                 // A label drawn again at once with its text and size is the same label over its shadow.
-                var shadow = last != null && last.Kind == "label" && last.Text == c.Text && last.Rect.size == c.Rect.size;
+                var shadow = last != null && last.Kind == "label" && last.Text == c.Text
+                    && Mathf.Abs(last.Rect.width - c.Rect.width) < 0.01f && Mathf.Abs(last.Rect.height - c.Rect.height) < 0.01f;
                 if (c.Kind == "label" && !shadow) sb.AppendLine("  " + c.Text.Replace("\n", " / "));
                 else if (c.Kind == "box" && c.Text != "") sb.AppendLine("  [" + c.Text + "]");
                 else if (c.Kind == "button")

@@ -25,11 +25,11 @@ public class JobTests
         var segments = g.GM.track.transform;
         float FarthestSegment() => Enumerable.Range(1, segments.childCount - 1).Max(i => segments.GetChild(i).position.z);
         float farthest = FarthestSegment();
-        float rows = g.Active<Obstacle>().Max(o => o.transform.position.z);
         g.Host.Wait(30);
         Assert.Equal(farthest, FarthestSegment());
 
         g.Play();
+        float rows = g.Active<Obstacle>().Max(o => o.transform.position.z);
         g.Host.Wait(120);
         Assert.InRange(g.GM.Distance, 18f, 25f);
         Assert.True(FarthestSegment() > farthest);

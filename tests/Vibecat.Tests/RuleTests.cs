@@ -62,10 +62,11 @@ public class RuleTests
     }
 
     [Fact]
-    public void The_pause_key_does_nothing_outside_a_run()
+    public void Pause_keys_and_the_focus_do_nothing_outside_a_run()
     {
         using var g = new Game(save: Game.Veteran);
         g.Host.Key("escape");
+        g.Host.Focus(false);
         Assert.Equal(GameState.Menu, g.GM.State);
         g.Play();
         g.Until(GameState.Dying);
@@ -73,6 +74,7 @@ public class RuleTests
         Assert.Equal(GameState.Dying, g.GM.State);
         g.Until(GameState.GameOver);
         g.Host.Key("escape");
+        g.Host.Sdk(true);
         Assert.Equal(GameState.GameOver, g.GM.State);
     }
 

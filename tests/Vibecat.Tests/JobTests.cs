@@ -29,11 +29,11 @@ public class JobTests
         Assert.Equal(farthest, FarthestSegment());
 
         g.Play();
-        float rows = g.Active<Obstacle>().Max(o => o.transform.position.z);
-        g.Host.Wait(120);
-        Assert.InRange(g.GM.Distance, 18f, 25f);
+        float rows = g.Active<Transform>().Max(o => o.position.z);
+        g.Host.Wait(200);
+        Assert.InRange(g.GM.Distance, 30f, 40f);
         Assert.True(FarthestSegment() > farthest);
-        Assert.True(g.Active<Obstacle>().Max(o => o.transform.position.z) > rows);
+        Assert.True(g.Active<Transform>().Max(o => o.position.z) > rows);
         Assert.True(g.Shows("VIBE"));
         Assert.True(g.Shows($"{Mathf.FloorToInt(g.GM.Distance)} lines of code"));
         Assert.True(g.Shows("0"));

@@ -68,7 +68,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels32(Color32[] colors)
         {
             for (var i = 0; i < colors.Length; i++) pixels[i] = colors[i];

@@ -10,7 +10,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => samples / (float)frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -18,12 +17,6 @@ namespace UnityEngine
         public bool SetData(float[] source, int offsetSamples)
         {
             System.Array.Copy(source, 0, data, offsetSamples * channels, System.Math.Min(source.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] target, int offsetSamples)
-        {
-            System.Array.Copy(data, offsetSamples * channels, target, 0, System.Math.Min(target.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -93,7 +93,6 @@ namespace UnityEngine
         }
 
         public static void Label(Rect r, string text, GUIStyle style) => Record("label", text, r);
-        public static void Label(Rect r, string text) => Record("label", text, r);
         public static void Box(Rect r, GUIContent content, GUIStyle style) => Record("box", content.text, r);
         public static void DrawTexture(Rect r, Texture image) => Record("texture", "", r);
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) => Record("texture", "", r);

@@ -1,6 +1,4 @@
 // Stand-in for Unity (UnityEngine): 4x4 transform matrix — only the members the game calls, doing their real work.
-using System;
-
 namespace UnityEngine
 {
     // Field mRC is row R, column C; vectors are columns (M * v).
@@ -11,20 +9,9 @@ namespace UnityEngine
         public float m20, m21, m22, m23;
         public float m30, m31, m32, m33;
 
-        public static Matrix4x4 zero => new Matrix4x4();
-
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1f };
-
-        public static Matrix4x4 Translate(Vector3 p)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = p.x;
-            m.m13 = p.y;
-            m.m23 = p.z;
-            return m;
-        }
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion rot, Vector3 scale)
         {
@@ -38,21 +25,6 @@ namespace UnityEngine
                 m10 = 2f * (xy + wz) * scale.x, m11 = (1f - 2f * (xx + zz)) * scale.y, m12 = 2f * (yz - wx) * scale.z, m13 = pos.y,
                 m20 = 2f * (xz - wy) * scale.x, m21 = 2f * (yz + wx) * scale.y, m22 = (1f - 2f * (xx + yy)) * scale.z, m23 = pos.z,
                 m33 = 1f,
-            };
-        }
-
-        // OpenGL-style projection: view space looks down -z, clip z in [-w, w].
-        public static Matrix4x4 Perspective(float fovDegrees, float aspect, float near, float far)
-        {
-            float f = 1f / (float)Math.Tan(fovDegrees * Math.PI / 360.0);
-            float nf = 1f / (near - far);
-            return new Matrix4x4
-            {
-                m00 = f / aspect,
-                m11 = f,
-                m22 = (far + near) * nf,
-                m23 = 2f * far * near * nf,
-                m32 = -1f,
             };
         }
 
@@ -81,74 +53,5 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w == 0f ? r : r / w;
-        }
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
-        // General inverse by Gauss-Jordan elimination with partial pivoting; a singular matrix gives zero.
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                double[,] a =
-                {
-                    { m00, m01, m02, m03, 1, 0, 0, 0 },
-                    { m10, m11, m12, m13, 0, 1, 0, 0 },
-                    { m20, m21, m22, m23, 0, 0, 1, 0 },
-                    { m30, m31, m32, m33, 0, 0, 0, 1 },
-                };
-                for (int c = 0; c < 4; c++)
-                {
-                    int pivot = c;
-                    for (int r = c + 1; r < 4; r++)
-                    {
-                        if (Math.Abs(a[r, c]) > Math.Abs(a[pivot, c]))
-                        {
-                            pivot = r;
-                        }
-                    }
-                    if (Math.Abs(a[pivot, c]) < 1e-12)
-                    {
-                        return zero;
-                    }
-                    for (int k = 0; k < 8; k++)
-                    {
-                        (a[c, k], a[pivot, k]) = (a[pivot, k], a[c, k]);
-                    }
-                    double inv = 1.0 / a[c, c];
-                    for (int k = 0; k < 8; k++)
-                    {
-                        a[c, k] *= inv;
-                    }
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r == c || a[r, c] == 0.0)
-                        {
-                            continue;
-                        }
-                        double f = a[r, c];
-                        for (int k = 0; k < 8; k++)
-                        {
-                            a[r, k] -= f * a[c, k];
-                        }
-                    }
-                }
-                return new Matrix4x4
-                {
-                    m00 = (float)a[0, 4], m01 = (float)a[0, 5], m02 = (float)a[0, 6], m03 = (float)a[0, 7],
-                    m10 = (float)a[1, 4], m11 = (float)a[1, 5], m12 = (float)a[1, 6], m13 = (float)a[1, 7],
-                    m20 = (float)a[2, 4], m21 = (float)a[2, 5], m22 = (float)a[2, 6], m23 = (float)a[2, 7],
-                    m30 = (float)a[3, 4], m31 = (float)a[3, 5], m32 = (float)a[3, 6], m33 = (float)a[3, 7],
-                };
-            }
-        }
     }
 }

@@ -39,8 +39,6 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public static Quaternion AngleAxis(float degrees, Vector3 axis)
         {
             Vector3 n = axis.normalized;
@@ -150,45 +148,6 @@ namespace UnityEngine
                 v.x + q.w * tx + (q.y * tz - q.z * ty),
                 v.y + q.w * ty + (q.z * tx - q.x * tz),
                 v.z + q.w * tz + (q.x * ty - q.y * tx));
-        }
-
-        // Euler angles in degrees (0..360) such that Euler(eulerAngles) gives this rotation.
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Quaternion q = normalized;
-                float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                float m02 = 2f * (q.x * q.z + q.w * q.y);
-                float m10 = 2f * (q.x * q.y + q.w * q.z);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float m20 = 2f * (q.x * q.z - q.w * q.y);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                double sx = -m12 > 1f ? 1.0 : (-m12 < -1f ? -1.0 : -m12);
-                double ax = Math.Asin(sx), ay, az;
-                if (Math.Abs(sx) < 0.99999)
-                {
-                    ay = Math.Atan2(m02, m22);
-                    az = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    ay = Math.Atan2(-m20, m00);
-                    az = 0.0;
-                }
-                return new Vector3(Wrap(ax), Wrap(ay), Wrap(az));
-            }
-        }
-
-        private static float Wrap(double radians)
-        {
-            float d = (float)(radians * 180.0 / Math.PI) % 360f;
-            if (d < 0f)
-            {
-                d += 360f;
-            }
-            return d >= 360f ? 0f : d;
         }
     }
 }

@@ -26,7 +26,5 @@ namespace UnityEngine
                 return new Vector3((float)(r * Math.Cos(angle)), (float)(r * Math.Sin(angle)), (float)z);
             }
         }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
     }
 }

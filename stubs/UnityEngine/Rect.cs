@@ -1,6 +1,4 @@
 // Stand-in for Unity (UnityEngine): Rect and Bounds — only the members the game calls, doing their real work.
-using System.Globalization;
-
 namespace UnityEngine
 {
     public struct Rect
@@ -30,31 +28,8 @@ namespace UnityEngine
 
         public Vector2 center => new Vector2(m_x + m_width / 2f, m_y + m_height / 2f);
 
-        public Vector2 position
-        {
-            get => new Vector2(m_x, m_y);
-            set
-            {
-                m_x = value.x;
-                m_y = value.y;
-            }
-        }
-
-        public Vector2 size
-        {
-            get => new Vector2(m_width, m_height);
-            set
-            {
-                m_width = value.x;
-                m_height = value.y;
-            }
-        }
-
         public bool Contains(Vector2 point) =>
             point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_x, m_y, m_width, m_height);
     }
 
     public struct Bounds
@@ -68,9 +43,8 @@ namespace UnityEngine
             m_extents = size * 0.5f;
         }
 
-        public Vector3 center { get => m_center; set => m_center = value; }
-        public Vector3 extents { get => m_extents; set => m_extents = value; }
-        public Vector3 size { get => m_extents * 2f; set => m_extents = value * 0.5f; }
+        public Vector3 center => m_center;
+        public Vector3 size => m_extents * 2f;
         public Vector3 min => m_center - m_extents;
         public Vector3 max => m_center + m_extents;
 
@@ -80,14 +54,6 @@ namespace UnityEngine
             return aMin.x <= bMax.x && aMax.x >= bMin.x
                 && aMin.y <= bMax.y && aMax.y >= bMin.y
                 && aMin.z <= bMax.z && aMax.z >= bMin.z;
-        }
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x
-                && point.y >= lo.y && point.y <= hi.y
-                && point.z >= lo.z && point.z <= hi.z;
         }
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);

@@ -2,6 +2,7 @@
 // The console program in stubs/Player and the tests both drive the game through this class.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -135,7 +136,8 @@ namespace UnityEngine
             {
                 case "wait": Wait(int.Parse(w[1])); break;
                 case "key": Key(w[1]); break;
-                case "click" when w.Length == 3 && float.TryParse(w[1], out var x) && float.TryParse(w[2], out var y): ClickAt(x, y); break;
+                case "click" when w.Length == 3 && float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                    && float.TryParse(w[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var y): ClickAt(x, y); break;
                 case "click": Click(line.Trim().Substring(5).Trim()); break;
                 case "swipe": Swipe(w[1]); break;
                 case "focus": Focus(w[1] == "on"); break;

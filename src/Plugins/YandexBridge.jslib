@@ -21,7 +21,10 @@ mergeInto(LibraryManager.library, {
       return player.getData(['save']);
     }).then(function (data) {
       SendMessage('YandexBridge', 'OnLoad', (data && data.save) || '');
-    }).catch(function () { SendMessage('YandexBridge', 'OnLoad', ''); });
+    }).catch(function () {
+      Ya.player = null; // сохранение не прочитано — не пишем поверх него
+      SendMessage('YandexBridge', 'OnLoad', '');
+    });
   },
 
   YaSave__deps: ['$Ya'],

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -16,6 +19,28 @@ public class RuleTests
         Assert.False(g.Shows("Best: 0"));
         g.Play();
         Assert.True(g.GM.TutorialRun);
+    }
+
+    /// The WebGL side of the bridge, run by Node against a page SDK whose player data can't be read.
+    [Fact]
+    public void On_the_web_a_save_that_could_not_be_read_is_not_written_over()
+    {
+        const string page = @"
+const lib = {}; global.LibraryManager = { library: lib }; global.mergeInto = (t, o) => Object.assign(t, o);
+eval(require('fs').readFileSync(process.argv[1], 'utf8'));
+global.Ya = lib.$Ya; global.UTF8ToString = s => s;
+const sent = [], written = [];
+global.SendMessage = (o, m, a) => sent.push(m + ':' + a);
+global.YaGames = { init: async () => ({ environment: { i18n: { lang: 'en' } }, on() {},
+  getPlayer: async () => ({ getData: async () => { throw new Error('offline'); }, setData: async d => { written.push(d.save); } }) }) };
+lib.YaInit();
+setTimeout(() => { lib.YaLoad(); setTimeout(() => { lib.YaSave('{}'); console.log(sent.join(' ') + ' | ' + written.length); }, 20); }, 20);";
+        static string Here([CallerFilePath] string path = "") => path;
+        var jslib = Path.Combine(Path.GetDirectoryName(Here()), "..", "..", "src", "Plugins", "YandexBridge.jslib");
+        var node = Process.Start(new ProcessStartInfo("node") { ArgumentList = { "-e", page, jslib }, RedirectStandardOutput = true });
+        var output = node.StandardOutput.ReadToEnd().Trim();
+        node.WaitForExit();
+        Assert.Equal("OnInit:en OnLoad: | 0", output);
     }
 
     [Fact]

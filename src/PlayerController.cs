@@ -452,6 +452,8 @@ public class PlayerController : MonoBehaviour
         }
 
         var o = other.GetComponentInParent<Obstacle>();
+        // A touched obstacle is already judged: it can't count as a close call or a perfect jump.
+        if (o != null) o.passed = true;
         // Batteries are still collected while invulnerable. Only obstacle hits are ignored.
         if (o != null && !Invulnerable)
             gm.Crash(other.ClosestPoint(transform.position));

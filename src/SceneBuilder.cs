@@ -45,6 +45,7 @@ public static class SceneBuilder
         var camGo = new GameObject("Main Camera");
         camGo.tag = "MainCamera";
         var cameraRig = camGo.AddComponent<CameraFollow>();
+        camGo.AddComponent<AudioListener>(); // без слушателя Unity не даёт услышать ни звука
         cameraRig.target = cat.transform;
         var speedLines = new GameObject("SpeedLines");
         speedLines.transform.SetParent(camGo.transform, false);

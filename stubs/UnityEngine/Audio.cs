@@ -47,7 +47,8 @@ namespace UnityEngine
         }
     }
 
-    public static class AudioListener
+    /// Sounds are heard only while an enabled listener is in the scene (the host marks the rest muted).
+    public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }

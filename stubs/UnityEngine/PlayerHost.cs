@@ -122,7 +122,11 @@ namespace UnityEngine
                 last = shadow ? null : c;
             }
             if (Sounds.Count > 0)
-                sb.AppendLine("  sounds: " + string.Join(", ", Sounds) + (AudioListener.volume < 0.5f || AudioListener.pause ? " (muted)" : ""));
+            {
+                var heard = AudioListener.volume >= 0.5f && !AudioListener.pause
+                    && Engine.objects.Any(go => go.activeInHierarchy && go.GetComponent<AudioListener>() is AudioListener l && l.enabled);
+                sb.AppendLine("  sounds: " + string.Join(", ", Sounds) + (heard ? "" : " (muted)"));
+            }
             AudioSource.played.Clear();
             return sb.ToString();
         }

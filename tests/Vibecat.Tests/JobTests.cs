@@ -162,9 +162,13 @@ public class JobTests
         Assert.True(g.Shows("Grab blue tokens to keep your VIBE up"));
         g.RunTo(60f);
         Assert.True(g.Shows("You can't jump a BUG! Press A/D or arrows"));
-        g.RunTo(80f);                           // straight into the bug
+        g.RunTo(74.5f);                         // straight into the bug
         Assert.Equal(GameState.Playing, g.GM.State);
         Assert.True(g.Shows("Oops! First one's on us"));
+        g.Host.Key("a");                        // away from it only after the hit: no close call
+        g.RunTo(80f);
+        Assert.DoesNotContain("nearmiss", g.Host.Sounds);
+        g.Host.Key("d");
         g.RunTo(115f);
         Assert.True(g.Shows("CONFLICT — press Space to jump over"));
         g.Host.Key("space");
@@ -261,6 +265,7 @@ public class JobTests
             using (var g = new Game(save: Game.Veteran, prefs: prefs))
             {
                 Assert.Contains("music_base", g.Host.Sounds);
+                Assert.DoesNotContain("(muted)", g.Host.ScreenText());   // the scene has a listener
                 var sound = g.Host.Drawn.Single(c => c.Kind == "button" && c.Text == "");
                 g.Host.ClickAt(sound.Rect.center.x, sound.Rect.center.y);
                 Assert.True(AudioFx.Muted);

@@ -301,10 +301,10 @@ public class TrackSpawner : MonoBehaviour
         // stays open.
         int a = freeLane == -1 ? 0 : -1;
         int b = freeLane == 1 ? 0 : 1;
-        bool double2 = Random.value < Mathf.Lerp(0.30f, 0.82f, d);
+        bool bothBlocked = Random.value < Mathf.Lerp(0.30f, 0.82f, d);
         float conflictBias = Mathf.Lerp(0.5f, 0.4f, d);
 
-        if (double2)
+        if (bothBlocked)
         {
             SpawnObstacle(Random.value < conflictBias ? ObstacleKind.Conflict : ObstacleKind.Bug, a, z);
             SpawnObstacle(Random.value < conflictBias ? ObstacleKind.Conflict : ObstacleKind.Bug, b, z);
@@ -321,7 +321,7 @@ public class TrackSpawner : MonoBehaviour
             // spacing, so it ends 3.9 to 0.3 units before the obstacles.
             SpawnTokenLine(freeLane, z - 7.5f, 3 + Random.Range(0, 3));
         }
-        else if (r < 0.8f && double2)
+        else if (r < 0.8f && bothBlocked)
         {
             int odd = Random.value < 0.5f ? a : b;
             foreach (var ob in activeObstacles)
@@ -521,7 +521,7 @@ public class TrackSpawner : MonoBehaviour
         var panel = Box(board, new Vector3(0f, 5.6f, 0f), new Vector3(4.5f, 3f, 0.12f), AdMaterial(0), false);
         s.billboardPanel = panel.GetComponent<Renderer>();
         // The text label is only a fallback when there are no ad materials.
-        if (adMats == null || adMats.Length == 0) Label(board, "rentedor.app", new Vector3(0f, 5.6f, -0.07f), 0.13f, new Color(1f, 0.62f, 0.18f));
+        if (adMats == null || adMats.Length == 0) Label(board, Loc.Brand, new Vector3(0f, 5.6f, -0.07f), 0.13f, new Color(1f, 0.62f, 0.18f));
         s.billboard = board;
 
         return s;
@@ -550,7 +550,7 @@ public class TrackSpawner : MonoBehaviour
 
         bldA.Clear();
         bldB.Clear();
-        for (int side2 = -1; side2 <= 1; side2 += 2)
+        for (int streetSide = -1; streetSide <= 1; streetSide += 2)
         {
             float cursor = Random.Range(0f, 1.5f);
             while (cursor < len - 2f)
@@ -560,11 +560,11 @@ public class TrackSpawner : MonoBehaviour
                 float depth = Random.Range(3f, 4.6f);
                 // A building is pushed 4 units further out when it sits within 4 units of the
                 // segment middle on the billboard's side, which keeps it clear of the board.
-                bool billboardSide = side2 == side && Mathf.Abs(cursor + depth * 0.5f - half) < 4f;
+                bool billboardSide = streetSide == side && Mathf.Abs(cursor + depth * 0.5f - half) < 4f;
                 float extra = billboardSide ? 4f : 0f;
                 // The building's near face is at least 3.2 units beyond the road edge, plus up to
                 // 4 units of random setback.
-                float offset = side2 * (roadW * 0.5f + 3.2f + extra + Random.Range(0f, 4f) + width * 0.5f);
+                float offset = streetSide * (roadW * 0.5f + 3.2f + extra + Random.Range(0f, 4f) + width * 0.5f);
                 var target = Random.value < 0.5f ? bldA : bldB;
                 // The base is sunk 3 units below the ground, so the visible height is height - 3.
                 target.AddBox(new Vector3(offset, height * 0.5f - 3f, cursor + depth * 0.5f), new Vector3(width, height, depth), Quaternion.identity, 10f);
@@ -576,7 +576,7 @@ public class TrackSpawner : MonoBehaviour
 
         codeA.Clear();
         codeB.Clear();
-        for (int side2 = -1; side2 <= 1; side2 += 2)
+        for (int streetSide = -1; streetSide <= 1; streetSide += 2)
         {
             int bias = 0;
             for (int row = 0; row < 9; row++)
@@ -589,7 +589,7 @@ public class TrackSpawner : MonoBehaviour
                 var target = Random.value < 0.35f ? codeB : codeA;
                 // Nine strips spaced len / 9 apart and offset by 1.2. With a 30-unit segment they
                 // sit at z = 1.2 to 27.9.
-                target.AddBox(new Vector3(side2 * x, 0.115f, row * (len / 9f) + 1.2f), new Vector3(w, 0.03f, 0.2f));
+                target.AddBox(new Vector3(streetSide * x, 0.115f, row * (len / 9f) + 1.2f), new Vector3(w, 0.03f, 0.2f));
             }
         }
         codeA.WriteTo(s.codeA);

@@ -349,22 +349,22 @@ public class PlayerController : MonoBehaviour
             {
                 var paw = paws[i];
                 if (!paw) continue;
-                Vector3 target2;
+                Vector3 pawTarget;
                 if (running && grounded)
                 {
                     // The first two paws and the rest step half a cycle apart. Odd indices lag by
                     // 0.5 rad. Max keeps paws from dipping below rest.
                     float ph = runPhase + (i < 2 ? 0f : Mathf.PI) + (i % 2) * 0.5f;
-                    target2 = pawRest[i] + new Vector3(0f,
+                    pawTarget = pawRest[i] + new Vector3(0f,
                         Mathf.Max(0f, Mathf.Sin(ph)) * 0.16f,
                         Mathf.Cos(ph) * 0.17f);
-                    paw.localPosition = target2;
+                    paw.localPosition = pawTarget;
                 }
                 else
                 {
                     // In the air the first two paws move toward +z and the rest toward -z.
-                    target2 = grounded ? pawRest[i] : pawRest[i] + new Vector3(0f, -0.04f, i < 2 ? 0.14f : -0.14f);
-                    paw.localPosition = Vector3.Lerp(paw.localPosition, target2, 1f - Mathf.Exp(-12f * dt));
+                    pawTarget = grounded ? pawRest[i] : pawRest[i] + new Vector3(0f, -0.04f, i < 2 ? 0.14f : -0.14f);
+                    paw.localPosition = Vector3.Lerp(paw.localPosition, pawTarget, 1f - Mathf.Exp(-12f * dt));
                 }
             }
         }

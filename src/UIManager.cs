@@ -40,7 +40,7 @@ public class UIManager : MonoBehaviour
     /// <summary>
     /// -1 forces the first build of the stats string.
     /// </summary>
-    int statTokensA = -1, statTokensB = -1;
+    int statBatteries = -1, statBestCombo = -1;
     bool statRu;
     string statTokens;
 
@@ -375,9 +375,9 @@ public class UIManager : MonoBehaviour
 
         GUI.Label(new Rect(panel.x, y, panelW, 30f), linesText.Get(Mathf.FloorToInt(gm.Distance), "stat_lines"), smallSt); y += 30f;
         // This string has its own cache because it holds two numbers and IntText handles only one.
-        if (statTokensA != gm.Batteries || statTokensB != gm.BestComboRun || statRu != Loc.IsRu || statTokens == null)
+        if (statBatteries != gm.Batteries || statBestCombo != gm.BestComboRun || statRu != Loc.IsRu || statTokens == null)
         {
-            statTokensA = gm.Batteries; statTokensB = gm.BestComboRun; statRu = Loc.IsRu;
+            statBatteries = gm.Batteries; statBestCombo = gm.BestComboRun; statRu = Loc.IsRu;
             // The best combo is shown as at least 1.
             statTokens = string.Format(Loc.T("stat_tokens"), gm.Batteries, Mathf.Max(1, gm.BestComboRun));
         }
@@ -526,8 +526,8 @@ public class UIManager : MonoBehaviour
 
         btnSt = new GUIStyle(GUI.skin.button) { fontSize = 34, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, border = border };
         // Hover is the brightest, normal is 0.88 and pressed is 0.7.
-        var b1 = RoundTex(64, 22f); var b2 = RoundTex(64, 22f, 0.88f); var b3 = RoundTex(64, 22f, 0.7f);
-        btnSt.normal.background = b2; btnSt.hover.background = b1; btnSt.active.background = b3; btnSt.focused.background = b2; btnSt.onNormal.background = b2;
+        var hoverTex = RoundTex(64, 22f); var normalTex = RoundTex(64, 22f, 0.88f); var pressedTex = RoundTex(64, 22f, 0.7f);
+        btnSt.normal.background = normalTex; btnSt.hover.background = hoverTex; btnSt.active.background = pressedTex; btnSt.focused.background = normalTex; btnSt.onNormal.background = normalTex;
         btnSt.normal.textColor = btnSt.hover.textColor = btnSt.active.textColor = btnSt.focused.textColor = Ink;
         // Copies btnSt, so the icon button has the same backgrounds and border.
         iconBtnSt = new GUIStyle(btnSt);

@@ -251,10 +251,10 @@ public class AudioFx : MonoBehaviour
 
     void BuildMusic()
     {
-        const float bar = 0.6f;   // 100 BPM
-        const int barsPerChord = 4;
+        const float beatLength = 0.6f;   // 100 BPM
+        const int beatsPerChord = 4;
         // 0.6 * 4 * 4 * 22050 = 211680 samples, a 9.6 s loop.
-        var total = Mathf.RoundToInt(bar * 4 * barsPerChord * Rate); // 4 аккорда
+        var total = Mathf.RoundToInt(beatLength * 4 * beatsPerChord * Rate); // 4 аккорда
 
         var b = new float[total];
         var d = new float[total];
@@ -265,26 +265,26 @@ public class AudioFx : MonoBehaviour
 
         for (var ch = 0; ch < 4; ch++)
         {
-            var start = ch * bar * 4;
+            var start = ch * beatLength * beatsPerChord;
             var notes = chords[ch];
 
             // пэд: два слегка расстроенных голоса на каждую ноту
             foreach (var n in notes)
-                AddPad(b, start, bar * 4, Midi(n), 0.06f);
+                AddPad(b, start, beatLength * beatsPerChord, Midi(n), 0.06f);
 
             // бас: доли 0, 1.5, 2 и 3.5
             foreach (var beat in new[] { 0f, 1.5f, 2f, 3.5f })
-                AddBass(b, start + beat * bar, bar * 0.9f, Midi(bassRoot[ch]), 0.30f);
+                AddBass(b, start + beat * beatLength, beatLength * 0.9f, Midi(bassRoot[ch]), 0.30f);
 
             // кик и сноу — только в базовом слое, чтобы драйв-слой оставался мелодией
             foreach (var beat in new[] { 0f, 1.5f, 2f })
-                AddKick(b, start + beat * bar, 0.6f);
-            AddSnare(b, start + 1f * bar, 0.26f);
-            AddSnare(b, start + 3f * bar, 0.26f);
+                AddKick(b, start + beat * beatLength, 0.6f);
+            AddSnare(b, start + 1f * beatLength, 0.26f);
+            AddSnare(b, start + 3f * beatLength, 0.26f);
 
             // хэт: восьмые
             for (var i = 0; i < 8; i++)
-                AddHat(b, start + i * bar * 0.5f + (i % 2 == 1 ? bar * 0.08f : 0f), 0.07f);
+                AddHat(b, start + i * beatLength * 0.5f + (i % 2 == 1 ? beatLength * 0.08f : 0f), 0.07f);
 
             // драйв-слой: арпеджио 16-х
             for (var i = 0; i < 16; i++)
@@ -292,9 +292,9 @@ public class AudioFx : MonoBehaviour
                 // Steps 0-2 sit one octave up, 3-5 two octaves up, and so on alternating. At step
                 // 15, i/3 = 5 is odd, so that step plays the chord root +24.
                 var n = notes[i % 3] + 12 + (i / 3 % 2) * 12;
-                AddPluck(d, start + i * bar * 0.25f, bar * 0.22f, Midi(n), 0.15f);
+                AddPluck(d, start + i * beatLength * 0.25f, beatLength * 0.22f, Midi(n), 0.15f);
                 if (i % 2 == 1)
-                    AddHat(d, start + i * bar * 0.25f, 0.045f);
+                    AddHat(d, start + i * beatLength * 0.25f, 0.045f);
             }
         }
 

@@ -31,7 +31,7 @@ namespace UnityEngine
 
         public static Color Lerp(Color a, Color b, float t)
         {
-            t = t < 0f ? 0f : (t > 1f ? 1f : t);
+            t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
 
@@ -40,7 +40,7 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
-        private static byte ToByte(float v) => (byte)Math.Round((v < 0f ? 0f : (v > 1f ? 1f : v)) * 255f);
+        private static byte ToByte(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
     }
 
     public struct Color32
